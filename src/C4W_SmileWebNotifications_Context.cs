@@ -106,6 +106,7 @@ namespace C4W_SmileWebNotifications
 
 			if (!m_bUseShowDialog)
 			{
+				System.Threading.ManualResetEvent WindowReadyEvent = new System.Threading.ManualResetEvent(false);
 				var thread = new Thread(() =>
 				{
 					new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher);
@@ -121,12 +122,15 @@ namespace C4W_SmileWebNotifications
 
 
 					m_AuthentificationWindow.Closed += (sender2, e2) => m_AuthentificationWindow.Dispatcher.InvokeShutdown();
+					WindowReadyEvent.Set();
 
 					Dispatcher.Run();
 				})
 				{ Name = "AuthWin" };
 				thread.SetApartmentState(ApartmentState.STA);
 				thread.Start();
+				// The rest of the constructor uses the dispatcher and the window that this thread sets
+				WindowReadyEvent.WaitOne();
 			}
 
 			if (Properties.Settings.Default.UpgradeNeeded)
@@ -396,10 +400,19 @@ namespace C4W_SmileWebNotifications
 			return bShouldQuitApplication;
 		}
 
+		// Called on a window's thread: while waiting, run what the threads holding the mutex hand this thread's dispatcher
+		static private void WaitMutex()
+		{
+			while (!m_Mutex.WaitOne(10))
+			{
+				Dispatcher.CurrentDispatcher.Invoke(DispatcherPriority.Background, new System.Action(() => { }));
+			}
+		}
+
 		private void Connect(System.Object in_Sender, string in_strValue)
 		{
 			// Get value of login and latest connection
-			m_Mutex.WaitOne();
+			WaitMutex();
 			string strUser = C4W_SmileWebNotifications.Tools.C4W_Manager.Instance.AuthentificationData.UserName;
 			string strPassword = in_strValue;
 			DateTime latestConnectionDate = DateTime.MinValue;
@@ -504,7 +517,7 @@ namespace C4W_SmileWebNotifications
 
 		private void EventUserWantReconnect(System.Object in_Sender, System.EventArgs in_EventArgs)
 		{
-			m_Mutex.WaitOne();
+			WaitMutex();
 			this.UserWantReconnect(!m_bUseShowDialog);
 			m_Mutex.ReleaseMutex();
 			if (m_bUseShowDialog)
@@ -560,7 +573,7 @@ namespace C4W_SmileWebNotifications
 
 		private void Exit(System.Object in_Sender, System.EventArgs in_EventArgs)
 		{
-			m_Mutex.WaitOne();
+			WaitMutex();
 			Exit();
 			m_Mutex.ReleaseMutex();
 
