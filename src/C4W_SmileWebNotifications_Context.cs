@@ -182,8 +182,8 @@ namespace C4W_SmileWebNotifications
 			m_Wrapper.NotifyEventFailed += new EventHandler(this.OnEvent_NotificationsManager_Failed);
 
 			// Prepare authentification window for user inputs
-			m_AuthentificationWindow.MouseLeftButtonDown += (object s, MouseButtonEventArgs e) => CloseSettingsOnFocus(s as object, e as MouseButtonEventArgs);
-			m_AuthentificationWindow.GotFocus += (object s, RoutedEventArgs e) => CloseSettingsOnFocus(s, e as RoutedEventArgs);
+			m_AuthentificationWindow.MouseLeftButtonDown += (object s, MouseButtonEventArgs e) => CloseSettingsOnFocus(s, e);
+			m_AuthentificationWindow.GotFocus += (object s, RoutedEventArgs e) => CloseSettingsOnFocus(s, e);
 
 			C4W_SmileWebNotifications.ViewModel.C4W_AuthentificationWindowViewModel context = null;
 			m_AuthentificationWindowDispatcher.Invoke(new System.Action(() =>
@@ -409,21 +409,19 @@ namespace C4W_SmileWebNotifications
 			}
 		}
 
-		private void Connect(System.Object in_Sender, string in_strValue)
+		private void Connect(System.Object in_Sender, string in_strPassword)
 		{
 			// Get value of login and latest connection
 			WaitMutex();
 			string strUser = C4W_SmileWebNotifications.Tools.C4W_Manager.Instance.AuthentificationData.UserName;
-			string strPassword = in_strValue;
-			DateTime latestConnectionDate = DateTime.MinValue;
-			string strLatestConnectionDate = latestConnectionDate.ToString();
+			string strLatestConnectionDate = DateTime.MinValue.ToString();
 			if (m_UserNameAndLatestConnectionTemp.ContainsKey(strUser))
 			{
 				strLatestConnectionDate = m_UserNameAndLatestConnectionTemp[strUser];
 			}
 
 			// Connection to server
-			Connect(strUser, strPassword, strLatestConnectionDate);
+			Connect(strUser, in_strPassword, strLatestConnectionDate);
 
 			m_Mutex.ReleaseMutex();
 		}
@@ -604,8 +602,7 @@ namespace C4W_SmileWebNotifications
 
 			if (m_SettingsWindow != null)
 			{
-				object o = new object();
-				CloseSettings(o, "");
+				CloseSettings(this, "");
 			}
 
 			m_AuthentificationWindowDispatcher.Invoke(new System.Action(() =>
@@ -736,8 +733,7 @@ namespace C4W_SmileWebNotifications
 					}
 					if (m_CaseIDAndLatestConnection.ContainsKey(Notifications[l].m_StrCaseID))
 					{
-						DateTime latestConnectionDate = DateTime.MaxValue;
-						latestConnectionDate = DateTime.Parse(m_CaseIDAndLatestConnection[Notifications[l].m_StrCaseID], null, System.Globalization.DateTimeStyles.RoundtripKind);
+						DateTime latestConnectionDate = DateTime.Parse(m_CaseIDAndLatestConnection[Notifications[l].m_StrCaseID], null, System.Globalization.DateTimeStyles.RoundtripKind);
 						DateTime dateNow = DateTime.Now.ToUniversalTime();
 						var timeDiff = dateNow.Subtract(latestConnectionDate);
 						if (timeDiff.TotalSeconds > 0 && timeDiff.TotalSeconds < 180)
