@@ -248,9 +248,9 @@ namespace C4W_SmileWebNotifications
 
 			bool bShouldQuitApplication = false;
 
-			bool b = false;
-			m_Wrapper.IsConnected(ref b);
-			if (!b)
+			bool bIsConnected = false;
+			m_Wrapper.IsConnected(ref bIsConnected);
+			if (!bIsConnected)
 			{
 				if (!m_bDisconnectedByUser)
 				{
@@ -292,8 +292,8 @@ namespace C4W_SmileWebNotifications
 					{
 						DateTime ExpirationDate = DateTime.Parse(m_strTokenExpirationDate, null, System.Globalization.DateTimeStyles.RoundtripKind);
 						DateTime DateNow = DateTime.Now.ToUniversalTime();
-						TimeSpan diff1 = DateNow.Subtract(ExpirationDate);
-						if (diff1.TotalSeconds + 2 * 60 > 0) // Less than 2min before token expiration
+						TimeSpan timeDiff = DateNow.Subtract(ExpirationDate);
+						if (timeDiff.TotalSeconds + 2 * 60 > 0) // Less than 2min before token expiration
 						{
 							m_lWaitLonger = 3; //wait 30sec before restabilishing connection
 
@@ -433,16 +433,16 @@ namespace C4W_SmileWebNotifications
 			{
 				strLatestConnectionDate = in_strLatestConnectionDate;
 			}
-			int n = m_Wrapper.Connect(in_strUser, in_strPassword, strLatestConnectionDate);
+			int nConnectionResult = m_Wrapper.Connect(in_strUser, in_strPassword, strLatestConnectionDate);
 			int iMessageCode = 0;
 
 			string strResultD = "Authentification : ";
-			if (n == 3 || in_strUser == "" || in_strPassword == "")
+			if (nConnectionResult == 3 || in_strUser == "" || in_strPassword == "")
 			{
 				strResultD += "Invalid Credentials";
 				iMessageCode = 1;
 			}
-			else if (n != 0)
+			else if (nConnectionResult != 0)
 			{
 				strResultD += "Could not connect to server";
 				iMessageCode = 2;
@@ -526,9 +526,9 @@ namespace C4W_SmileWebNotifications
 
 		private void UserWantReconnect(bool in_bShowDialog)
 		{
-			bool b = false;
-			m_Wrapper.IsConnected(ref b);
-			if (b)
+			bool bIsConnected = false;
+			m_Wrapper.IsConnected(ref bIsConnected);
+			if (bIsConnected)
 			{
 				string strCurrentTime = "";
 				m_Wrapper.getISOCurrentTimestamp(ref strCurrentTime);
@@ -640,8 +640,8 @@ namespace C4W_SmileWebNotifications
 		}
 		private void EventToast(string in_strURL)
 		{
-			bool b = CheckConnectionDuration(true, false);
-			if (b)
+			bool bShouldReconnect = CheckConnectionDuration(true, false);
+			if (bShouldReconnect)
 			{
 				// Reconnection
 				m_StrURLToOpenOnConnection = in_strURL;
@@ -665,7 +665,7 @@ namespace C4W_SmileWebNotifications
 				});
 			}
 
-			if (b && m_bUseShowDialog)
+			if (bShouldReconnect && m_bUseShowDialog)
 			{
 				System.Windows.Application.Current.Dispatcher.Invoke(() =>
 				{
@@ -795,11 +795,11 @@ namespace C4W_SmileWebNotifications
 			m_Mutex.ReleaseMutex();
 		}
 
-		private void OnEvent_NotificationsManager_Connected(System.Object in_Sender, int in_EventArgs)
+		private void OnEvent_NotificationsManager_Connected(System.Object in_Sender, int in_nStatus)
 		{
 			m_Mutex.WaitOne(1000);
 
-			if (in_EventArgs == -1)
+			if (in_nStatus == -1)
 			{
 				m_bHasFailed = false;
 				m_Wrapper.get_TokenExpirationDate(ref m_strTokenExpirationDate);
@@ -867,11 +867,11 @@ namespace C4W_SmileWebNotifications
 			catch { }
 		}
 
-		private void OnEvent_NotificationsManager_Reconnect(System.Object in_Sender, int in_EventArgs)
+		private void OnEvent_NotificationsManager_Reconnect(System.Object in_Sender, int in_nAttempt)
 		{
 			m_AuthentificationWindowDispatcher.Invoke(new System.Action(() =>
 			{
-				m_AuthentificationWindow.ShowHideInvalidCredentials(3, " " + in_EventArgs.ToString());
+				m_AuthentificationWindow.ShowHideInvalidCredentials(3, " " + in_nAttempt.ToString());
 			}));
 		}
 
